@@ -1,0 +1,10 @@
+/// <summary>
+/// The general direction a street runs in, from A to B.
+/// </summary>
+public enum JALTALORStreetOrientation
+{
+    SN,
+    NS,
+    WE,
+    EW
+}

@@ -817,6 +817,10 @@ public class JALTALORStreet : MonoBehaviour
         }
         var infoAtoB = A.GetConnectionById(CPA);
         var infoBtoA = B.GetConnectionById(CPB);
+        if (infoAtoB == null || infoBtoA == null)
+        {
+            return null;
+        }
         // With nodes, curviness is CurveMultiplier. Without them, it is the end distance times 1.5
         // times CurveMultiplier.
         float curviness = 1;
@@ -824,10 +828,6 @@ public class JALTALORStreet : MonoBehaviour
         if (Nodes.Length == 0)
         {
             curviness = (infoAtoB.ConnectionCenter - infoBtoA.ConnectionCenter).magnitude * 1.5f * CurveMultiplier;
-        }
-        if (infoAtoB == null || infoBtoA == null)
-        {
-            return null;
         }
         var curve = CurveForConnectionInfos(infoAtoB, infoBtoA, CurvePoints(), curviness, curveDetailMultiplier);
         _curveCache = curve;

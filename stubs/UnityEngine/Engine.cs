@@ -27,9 +27,7 @@ namespace UnityEngine
 
     public enum TextAlignment
     {
-        Left,
-        Center,
-        Right
+        Center
     }
 
     public enum TextAnchor
@@ -97,12 +95,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public class RangeAttribute : Attribute
     {
-        public readonly float min, max;
-
         public RangeAttribute(float min, float max)
         {
-            this.min = min;
-            this.max = max;
         }
     }
 }

@@ -85,7 +85,6 @@ namespace UnityEngine
         // Sets the first material, as Unity's renderer does.
         public Material material
         {
-            get { return sharedMaterials.Length > 0 ? sharedMaterials[0] : null; }
             set
             {
                 if (sharedMaterials.Length == 0)

@@ -512,7 +512,7 @@ public class JALTALORIntersection : MonoBehaviour
         /// <summary>
         /// The purpose of low detail is to generate lots of meshes quickly and postpone the processing of texture and curve geometry until an editor calls requestrefresh
         /// </summary>
-        int curveDetail = lowDetail ? CurveDetail / 4 : CurveDetail;
+        int curveDetail = lowDetail ? Mathf.Max(2, CurveDetail / 4) : CurveDetail;
 
         /// <summary>
         /// Small data object for storing derived data about the edge

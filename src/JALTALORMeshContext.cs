@@ -47,10 +47,8 @@ public class JALTALORMeshContext :MonoBehaviour{
 	/// Converts a vertex to string. Used for building the mapping table for vertex caching
 	/// </summary>
 	public String VStr(JALTALORMeshVertex v){
-		// Currency format rounds each component to two decimals, so vertices closer than about
-		// 0.005 in position or uv merge into one entry; the symbol and grouping follow the current
-		// culture.
-		return String.Format ("{0:C2},{1:C2},{2:C2}|{3:C2},{4:C2}|{5:C2},{6:C2}",
+		// Each component is written in full with invariant digits, so only equal vertices merge.
+		return String.Format (System.Globalization.CultureInfo.InvariantCulture, "{0:R},{1:R},{2:R}|{3:R},{4:R}|{5:R},{6:R}",
 			v.Position.x,v.Position.y,v.Position.z,
 			v.UV.x,v.UV.y,
 			v.UV2.x,v.UV2.y);
@@ -246,12 +244,12 @@ public class JALTALORMeshContext :MonoBehaviour{
 
 		using(IndexBlock block = new IndexBlock(this, indices)){
 			// Each segment between consecutive left and right points gives two triangles: L[i],
-			// R[i], R[i+1] and L[i+1], R[i+1], R[i].
+			// L[i+1], R[i] and L[i+1], R[i+1], R[i].
 			for (int i=0;i<verticesL.Length-1;i++){
 				// Uv comes from the vertex position, so texture coordinates are in world units.
 				block.AddVertex(new JALTALORMeshVertex(verticesL[i],JALTALORUtils.ToVec2(verticesL[i])));
+				block.AddVertex(new JALTALORMeshVertex(verticesL[i+1],JALTALORUtils.ToVec2(verticesL[i+1])));
 				block.AddVertex(new JALTALORMeshVertex(verticesR[i],JALTALORUtils.ToVec2(verticesR[i])));
-				block.AddVertex(new JALTALORMeshVertex(verticesR[i+1],JALTALORUtils.ToVec2(verticesR[i+1])));
 				
 				block.AddVertex(new JALTALORMeshVertex(verticesL[i+1],JALTALORUtils.ToVec2(verticesL[i+1])));
 				block.AddVertex(new JALTALORMeshVertex(verticesR[i+1],JALTALORUtils.ToVec2(verticesR[i+1])));

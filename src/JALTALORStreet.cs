@@ -741,6 +741,7 @@ public class JALTALORStreet : MonoBehaviour
         foreach (JALTALORStreetNode original in result.OrderBy(n => n.T))
         {
             original.transform.parent = this.transform;
+            original.transform.SetAsLastSibling();
         }
         return serine;
     }
@@ -777,6 +778,7 @@ public class JALTALORStreet : MonoBehaviour
         foreach (JALTALORStreetNode original in nodes.OrderBy(n => n.T))
         {
             original.transform.parent = this.transform;
+            original.transform.SetAsLastSibling();
             original.name = original.T.ToString("#.#####");
             i++;
         }

@@ -231,10 +231,14 @@ public class JobTests
         ctx.AddTriangleStrip(0, p.ToArray());
         ctx.AddTriangleFan(1, p[0], new List<JALTALORMeshVertex> {p[1], p[1], p[3], p[2]});
         Assert.Equal(6, ctx.MakeTriangleFan(p[0], p.Skip(1).ToList()).Count);
-        Assert.Equal(18, ctx.MakeCurve(p[0], p[2], Vector3.right, Vector3.right, 0, 0, 1, 3, null).Count);
+        var curve = ctx.MakeCurve(p[0], p[2], Vector3.right, Vector3.right, 0, 0, 1, 3, null);
+        Assert.Equal(18, curve.Count);
         ctx.Finish();
 
         var mesh = collider.sharedMesh;
+        var v = mesh.vertices;
+        for (int t = 0; t < curve.Count; t += 3)
+            Assert.True(Vector3.Cross(v[curve[t + 1]] - v[curve[t]], v[curve[t + 2]] - v[curve[t]]).y > 0);
         Assert.Same(Scene.MeshOf(go.transform), mesh);
         Assert.Equal(2, mesh.subMeshCount);
         Assert.Equal(9, mesh.GetIndices(0).Length);

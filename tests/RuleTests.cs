@@ -63,8 +63,8 @@ public class RuleTests
         var ctx = go.AddComponent<JALTALORMeshContext>();
         ctx.Begin();
         int first = ctx.AddVertex(new JALTALORMeshVertex(Vector3.zero));
-        Assert.Equal(first, ctx.AddVertex(new JALTALORMeshVertex(new Vector3(0.001f, 0, 0))));
-        Assert.NotEqual(first, ctx.AddVertex(new JALTALORMeshVertex(new Vector3(0.01f, 0, 0))));
+        Assert.Equal(first, ctx.AddVertex(new JALTALORMeshVertex(Vector3.zero)));
+        Assert.NotEqual(first, ctx.AddVertex(new JALTALORMeshVertex(new Vector3(0.001f, 0, 0))));
         Assert.NotEqual(first, ctx.AddVertex(new JALTALORMeshVertex(Vector3.zero, new Vector2(1, 0))));
 
         var quad = new[] {Vector3.zero, new Vector3(0, 0, 1), Vector3.right, new Vector3(1, 0, 1)}

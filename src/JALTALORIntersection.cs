@@ -594,10 +594,10 @@ public class JALTALORIntersection : MonoBehaviour
                     // meets that street's kerb.
                     intersectionSidewalkOffset = n.Street.SidewalkHeight + intersection.HeightOffset;
 
-                    var str = n.Street;
+                    var nextStreet = n.Street;
                     isidewalk.AddRange(new JALTALORMeshVertex[]{
-                        new JALTALORMeshVertex(terrain.Ground(cN.V, intersectionSidewalkOffset), new Vector2(offx * 2, str.SidewalkTextureOuterStart)),
-                        new JALTALORMeshVertex(terrain.Ground(cN.S, intersectionSidewalkOffset), new Vector2(offx * 2, str.SidewalkTextureInnerStart)),
+                        new JALTALORMeshVertex(terrain.Ground(cN.V, intersectionSidewalkOffset), new Vector2(offx * 2, nextStreet.SidewalkTextureOuterStart)),
+                        new JALTALORMeshVertex(terrain.Ground(cN.S, intersectionSidewalkOffset), new Vector2(offx * 2, nextStreet.SidewalkTextureInnerStart)),
                     });
                 }
                 

@@ -114,18 +114,18 @@ public class JALTALORMeshContext :MonoBehaviour{
 			mesh.subMeshCount = _submeshes.Count();
 		}
 		
-		List<int> all_t = new List<int> ();
+		List<int> allTriangles = new List<int> ();
 		foreach (KeyValuePair<int, List<int>> kvp in _submeshes.OrderBy(x => x.Key)) {
 			// Negative keys and keys past the submesh count are dropped without error.
 			if(kvp.Key >= mesh.subMeshCount || kvp.Key < 0) {
 				continue;
 			}
 			mesh.SetIndices (kvp.Value.ToArray (), MeshTopology.Triangles, kvp.Key);
-			all_t.AddRange(kvp.Value);
+			allTriangles.AddRange(kvp.Value);
 		}
 		// Tangents are built from the supplied normals, before RecalculateNormals replaces them
 		// from the triangles.
-		mesh.tangents = JALTALORUtils.CalculateTangents (all_t.ToArray (), mesh.vertices, mesh.uv, mesh.normals);
+		mesh.tangents = JALTALORUtils.CalculateTangents (allTriangles.ToArray (), mesh.vertices, mesh.uv, mesh.normals);
 		mesh.RecalculateNormals ();
 		mesh.RecalculateBounds ();
 		

@@ -63,13 +63,13 @@ public class JALTALORStreet : MonoBehaviour
 
     }
 
-    public void DisconnectFrom(JALTALORIntersection intt)
+    public void DisconnectFrom(JALTALORIntersection intersection)
     {
-        if (A == intt)
+        if (A == intersection)
         {
             A = null;
         }
-        if (B == intt)
+        if (B == intersection)
         {
             B = null;
         }
@@ -238,22 +238,22 @@ public class JALTALORStreet : MonoBehaviour
             // These are unit directions across the road from the curveB edge to the curveA edge,
             // at the start and end of this segment. They are used as outward normals and to push
             // sidewalks outward.
-            var vector3 = (a2.Position - a0.Position).normalized;
-            var vector31 = (b2.Position - b0.Position).normalized;
+            var acrossStart = (a2.Position - a0.Position).normalized;
+            var acrossEnd = (b2.Position - b0.Position).normalized;
             // The a3, b3, a4 and b4 vertices sit one unit below each road edge and face outward.
             // The skirt and the underside hang from them.
             var a3 = new JALTALORMeshVertex(curveA[i] - Vector3.up,
-                JALTALORUtils.ToVec2(curveA[i] + vector3) * texScale,
-                new Vector2(uvVCenter * street.TexScaleV, 1f * street.TexScaleU), vector3);
+                JALTALORUtils.ToVec2(curveA[i] + acrossStart) * texScale,
+                new Vector2(uvVCenter * street.TexScaleV, 1f * street.TexScaleU), acrossStart);
             var b3 = new JALTALORMeshVertex(curveA[i + 1] - Vector3.up,
-                JALTALORUtils.ToVec2(curveA[i + 1] + vector31) * texScale,
-                new Vector2(uvVCenterNext * street.TexScaleV, 1f * street.TexScaleU), vector31);
+                JALTALORUtils.ToVec2(curveA[i + 1] + acrossEnd) * texScale,
+                new Vector2(uvVCenterNext * street.TexScaleV, 1f * street.TexScaleU), acrossEnd);
             var a4 = new JALTALORMeshVertex(curveB[i] - Vector3.up,
-                JALTALORUtils.ToVec2(curveB[i] - vector3) * texScale,
-                new Vector2(uvVCenter * street.TexScaleV, 0f * street.TexScaleU), vector3 * -1);
+                JALTALORUtils.ToVec2(curveB[i] - acrossStart) * texScale,
+                new Vector2(uvVCenter * street.TexScaleV, 0f * street.TexScaleU), acrossStart * -1);
             var b4 = new JALTALORMeshVertex(curveB[i + 1] - Vector3.up,
-                JALTALORUtils.ToVec2(curveB[i + 1] - vector31) * texScale,
-                new Vector2(uvVCenterNext * street.TexScaleV, 0f * street.TexScaleU), vector31 * -1);
+                JALTALORUtils.ToVec2(curveB[i + 1] - acrossEnd) * texScale,
+                new Vector2(uvVCenterNext * street.TexScaleV, 0f * street.TexScaleU), acrossEnd * -1);
             // Two quads make up the road top: curveB to centre, then centre to curveA. Each quad
             // is two triangles in this winding.
             quadStrip.Add(b1);
@@ -272,25 +272,25 @@ public class JALTALORStreet : MonoBehaviour
             // faces downward.
             if (HasBottom)
             {
-                var @base = new JALTALORMeshVertex(vertices[i] - Vector3.up,
+                var aBase = new JALTALORMeshVertex(vertices[i] - Vector3.up,
                     JALTALORUtils.ToVec2(vertices[i]) * texScale,
                     new Vector2(uvVCenter, 0.5f) * street.TexScaleU,
                     Vector3.down);
-                var @base1 = new JALTALORMeshVertex(vertices[i + 1] - Vector3.up,
+                var bBase = new JALTALORMeshVertex(vertices[i + 1] - Vector3.up,
                     JALTALORUtils.ToVec2(vertices[i + 1]) * texScale,
                     new Vector2(uvVCenterNext, 0.5f) * street.TexScaleU,
                     Vector3.down);
                 quadStrip.Add(a4);
-                quadStrip.Add(@base1);
-                quadStrip.Add(@base);
+                quadStrip.Add(bBase);
+                quadStrip.Add(aBase);
                 quadStrip.Add(b4);
-                quadStrip.Add(@base1);
+                quadStrip.Add(bBase);
                 quadStrip.Add(a4);
                 quadStrip.Add(b3);
                 quadStrip.Add(a3);
-                quadStrip.Add(@base1);
-                quadStrip.Add(@base);
-                quadStrip.Add(@base1);
+                quadStrip.Add(bBase);
+                quadStrip.Add(aBase);
+                quadStrip.Add(bBase);
                 quadStrip.Add(a3);
             }
 
@@ -343,8 +343,8 @@ public class JALTALORStreet : MonoBehaviour
                 var se5 = new JALTALORMeshVertex(b2.Position, new Vector2(-SidewalkV2, 0));
                 // The outer edge on the curveA side sits SidewalkWidth beyond the road edge and is
                 // dropped onto the terrain.
-                var se6 = JALTALORUtils.Ground(terrain, e1 + vector3 * SidewalkWidth, heightStart);
-                var se7 = JALTALORUtils.Ground(terrain, f1 + vector31 * SidewalkWidth, heightStop);
+                var se6 = JALTALORUtils.Ground(terrain, e1 + acrossStart * SidewalkWidth, heightStart);
+                var se7 = JALTALORUtils.Ground(terrain, f1 + acrossEnd * SidewalkWidth, heightStop);
                 se6.UV = new Vector2(-SidewalkV1, 0);
                 se7.UV = new Vector2(-SidewalkV2, 0);
                 // The sh and sd3/sd4 vertices are one unit below the outer edges. They anchor the
@@ -356,8 +356,8 @@ public class JALTALORStreet : MonoBehaviour
                 var sc4 = new JALTALORMeshVertex(se7.Position + SidewalkUp,
                     new Vector2(-SidewalkV2, SidewalkTextureOuterStart));
                 // The outer edge on the curveB side is pushed the opposite way.
-                var sd1 = JALTALORUtils.Ground(terrain, a0 - vector3 * SidewalkWidth, heightStart);
-                var sd2 = JALTALORUtils.Ground(terrain, b0 - vector31 * SidewalkWidth, heightStop);
+                var sd1 = JALTALORUtils.Ground(terrain, a0 - acrossStart * SidewalkWidth, heightStart);
+                var sd2 = JALTALORUtils.Ground(terrain, b0 - acrossEnd * SidewalkWidth, heightStop);
                 var sd3 = new JALTALORMeshVertex(sd1.Position - tangentOfNormal, new Vector2(SidewalkV1, 1.0f));
                 var sd4 = new JALTALORMeshVertex(sd2.Position - tangentOfNormal, new Vector2(SidewalkV2, 1.0f));
                 var sd5 = new JALTALORMeshVertex(sd1.Position + SidewalkUp,
@@ -725,25 +725,25 @@ public class JALTALORStreet : MonoBehaviour
             r.transform.parent = null;
             // The first RelativeT call caches a curve, and every later T in this method is
             // measured against that same curve.
-            var trg = RelativeT(r.transform.position);
-            r.T = trg;
+            var nodeT = RelativeT(r.transform.position);
+            r.T = nodeT;
             // Names show T, so 0.25 becomes ".25".
-            r.name = trg.ToString("#.#####");
+            r.name = nodeT.ToString("#.#####");
         }
         float t = RelativeT(loc);
         var gobj = new GameObject();
         gobj.transform.parent = this.transform;
         gobj.transform.position = loc;
-        JALTALORStreetNode serine = gobj.AddComponent<JALTALORStreetNode>();
-        serine.T = t;
-        serine.name = t.ToString("#.#####");
-        result.Add(serine);
+        JALTALORStreetNode node = gobj.AddComponent<JALTALORStreetNode>();
+        node.T = t;
+        node.name = t.ToString("#.#####");
+        result.Add(node);
         foreach (JALTALORStreetNode original in result.OrderBy(n => n.T))
         {
             original.transform.parent = this.transform;
             original.transform.SetAsLastSibling();
         }
-        return serine;
+        return node;
     }
 
     /// <summary>

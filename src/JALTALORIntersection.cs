@@ -823,11 +823,11 @@ public class JALTALORIntersection : MonoBehaviour
             }
 
             circle.AddRange(
-                terrain.Ground((Vector3[])edgeOne, intersection.HeightOffset)
+                terrain.Ground(edgeOne, intersection.HeightOffset)
                 .Select(v=>new JALTALORMeshVertex(v, JALTALORUtils.ToVec2(v) * texScale))
             );
             circle.AddRange(
-                terrain.Ground((Vector3[])edgeTwo, intersection.HeightOffset)
+                terrain.Ground(edgeTwo, intersection.HeightOffset)
                 .Select(v=>new JALTALORMeshVertex(v, JALTALORUtils.ToVec2(v) * texScale))
             );
 

@@ -100,7 +100,7 @@ public class JALTALORMeshContext :MonoBehaviour{
 		Mesh mesh = mf.sharedMesh;
 		// Submesh count starts from the material count, so each submesh key lines up with a
 		// material slot.
-		mesh.subMeshCount = ((MeshRenderer)GetComponent<MeshRenderer> ()).sharedMaterials.Count();
+		mesh.subMeshCount = GetComponent<MeshRenderer> ().sharedMaterials.Count();
 		mesh.vertices = _vertices.Select (x => x.Position).ToArray ();
 		Vector2[] uvs = _vertices.Select (x => x.UV).ToArray ();
 		Vector2[] uv1s = _vertices.Select (x => x.UV2).ToArray ();

@@ -197,19 +197,19 @@ public class JALTALORStreet : MonoBehaviour
         totalLength = (int)(totalLength + 0.5f);
         float sidewalkRepeat = (int)(totalLength / SidewalkWidth);
         float uvRatio = (int)(totalLength / (StreetWidth * 2));
-        double accumStep = 1.0 / (float)(curveA.Length) * 2;
+        double accumStep = 1.0 / curveA.Length * 2;
 
 
         for (int i = 0; i < curveA.Length - 1; i++)
         {
             // Road V runs from 0 at A to uvRatio at B. U is 0 on curveB, 0.5 on the centre and 1
             // on curveA.
-            float uvVCenter = (float)i / (float)(curveA.Length - 1) * uvRatio;
-            float uvVCenterNext = (float)(i + 1) / (float)(curveA.Length - 1) * uvRatio;
+            float uvVCenter = (float)i / (curveA.Length - 1) * uvRatio;
+            float uvVCenterNext = (float)(i + 1) / (curveA.Length - 1) * uvRatio;
 
-            float accumUVLeft = i / (float)(curveA.Length - 1f);
+            float accumUVLeft = i / (curveA.Length - 1f);
             // Sidewalk V runs from 0 to 1 along the street and is scaled by sidewalkRepeat below.
-            float accumUVRight = (i + 1f) / (float)(curveA.Length - 1f);
+            float accumUVRight = (i + 1f) / (curveA.Length - 1f);
             //
             // a2       b2
             // *--------*
@@ -322,9 +322,9 @@ public class JALTALORStreet : MonoBehaviour
                 // The ground height offset is blended along the street the same way as the road,
                 // so the outer sidewalk edges follow it.
                 var heightStart = Mathf.Lerp(infoAtoB.HeightOffset, infoBtoA.HeightOffset,
-                    (float)i / (float)(curveA.Length - 1f));
+                    i / (curveA.Length - 1f));
                 var heightStop = Mathf.Lerp(infoAtoB.HeightOffset, infoBtoA.HeightOffset,
-                    (float)(i + 1f) / (float)(curveA.Length - 1f));
+                    (i + 1f) / (curveA.Length - 1f));
                 var SidewalkUp = Vector3.up * SidewalkHeight;
                 var tangentOfNormal = Vector3.up;
                 var sc1 = new JALTALORMeshVertex(a0.Position + SidewalkUp,
@@ -841,7 +841,7 @@ public class JALTALORStreet : MonoBehaviour
     {
         // Detail is half the end distance, truncated, times the multiplier, plus 1. Ends 25 apart
         // with multiplier 1 give 12 + 1 = 13.
-        var detail = (float) (int) ((infoAtoB.ConnectionCenter - infoBtoA.ConnectionCenter).magnitude / 2.0f) *
+        var detail = (int) ((infoAtoB.ConnectionCenter - infoBtoA.ConnectionCenter).magnitude / 2.0f) *
                         curveDetailMultiplier +
                         1.0f;
         // A null point list falls back to a curve through just the two connection centres.
@@ -899,11 +899,11 @@ public class JALTALORStreet : MonoBehaviour
         }
         var distance = infoAtoB.ConnectionCenter - infoBtoA.ConnectionCenter;
         // Ends 25 apart give a detail of 12 + 1 = 13.
-        var detail = (float)(int)(distance.magnitude / 2.0f) + 1.0f;
+        var detail = (int)(distance.magnitude / 2.0f) + 1.0f;
         Vector3[] curveA, curveB;
         JALTALORUtils.MultiDoubleCurve(CurvePoints(),
             infoAtoB.Normal * curviness * CurveMultiplier,
-            -curviness * infoBtoA.Normal * CurveMultiplier, (int)detail, StreetWidth, StreetWidth, StreetWidth, out curveA, out curveB);
+            -curviness * infoBtoA.Normal * CurveMultiplier, detail, StreetWidth, StreetWidth, StreetWidth, out curveA, out curveB);
         _curvesCache = new List<Vector3[]> {curveA, curveB};
         return _curvesCache;
     }

@@ -492,9 +492,8 @@ public class JALTALORIntersection : MonoBehaviour
         }
 
         /// <summary>
-        /// References fro self and context
+        /// Reference for the context
         /// </summary>
-        JALTALORIntersection intersection = this;
         JALTALORMeshContext context = GetComponent<JALTALORMeshContext>();
         // Begin and Finish enclose all geometry added for this intersection; Finish must run after
         // every strip and fan has been added.
@@ -506,7 +505,7 @@ public class JALTALORIntersection : MonoBehaviour
         List<JALTALORMeshVertex> circle = new List<JALTALORMeshVertex>();
 
         //Add the center point.
-        Vector3 cPosition = terrain.Ground(intersection.Location, intersection.HeightOffset);
+        Vector3 cPosition = terrain.Ground(Location, HeightOffset);
         JALTALORMeshVertex center = new JALTALORMeshVertex(cPosition, JALTALORUtils.ToVec2(cPosition) * texScale, new Vector2(0.5f, 0.5f));
 
         /// <summary>
@@ -517,24 +516,24 @@ public class JALTALORIntersection : MonoBehaviour
         /// <summary>
         /// Small data object for storing derived data about the edge
         /// </summary>
-        var info = intersection.Edges.Select(x => intersection.BuildConnectionInfo(x)).ToArray();
+        var info = Edges.Select(x => BuildConnectionInfo(x)).ToArray();
 
-        for(int i = 0; i < intersection.Edges.Count; i++)
+        for(int i = 0; i < Edges.Count; i++)
         {
             /// <summary>
             /// Edge c is current, n is next, 'connectionInfo cC and cN'
             /// </summary>
             
-            JALTALORIntersectionEdge c = intersection.Edges[i];
+            JALTALORIntersectionEdge c = Edges[i];
             if(c == null){
                 continue;
             }
             // The neighbours wrap around the list, so the last edge pairs with the first. p and n
             // are not null-checked, even though null entries of c are skipped.
-            JALTALORIntersectionEdge n = intersection.Edges[(i+1) % intersection.Edges.Count];
-            var p = intersection.Edges[JALTALORMathUtils.mod(i - 1, intersection.Edges.Count)];
+            JALTALORIntersectionEdge n = Edges[(i+1) % Edges.Count];
+            var p = Edges[JALTALORMathUtils.mod(i - 1, Edges.Count)];
             JALTALORConnectionInfo cC = info[i];
-            JALTALORConnectionInfo cN = info[(i+1) % intersection.Edges.Count];
+            JALTALORConnectionInfo cN = info[(i+1) % Edges.Count];
 
             /// <summary>
             /// Geometry offset for texture x scale
@@ -553,13 +552,13 @@ public class JALTALORIntersection : MonoBehaviour
 
                 // The sidewalk top sits SidewalkOffset above the road surface, and the road
                 // surface itself is raised by HeightOffset.
-                float intersectionSidewalkOffset = intersection.SidewalkOffset + intersection.HeightOffset;
+                float intersectionSidewalkOffset = SidewalkOffset + HeightOffset;
                 isidewalk.AddRange(new JALTALORMeshVertex[]{
-                    new JALTALORMeshVertex(terrain.Ground(cC.S + cC.Normal * intersection.SidewalkWidth, intersectionSidewalkOffset), new Vector2(0, intersection.SidewalkTextureOuterStart)),
-                    new JALTALORMeshVertex(terrain.Ground(cC.S, intersectionSidewalkOffset), new Vector2(0, intersection.SidewalkTextureInnerStart)),
+                    new JALTALORMeshVertex(terrain.Ground(cC.S + cC.Normal * SidewalkWidth, intersectionSidewalkOffset), new Vector2(0, SidewalkTextureOuterStart)),
+                    new JALTALORMeshVertex(terrain.Ground(cC.S, intersectionSidewalkOffset), new Vector2(0, SidewalkTextureInnerStart)),
                         
-                    new JALTALORMeshVertex(terrain.Ground(cC.T + cC.Normal * intersection.SidewalkWidth, intersectionSidewalkOffset), new Vector2(offx, intersection.SidewalkTextureOuterStart)),
-                    new JALTALORMeshVertex(terrain.Ground(cC.T, intersectionSidewalkOffset), new Vector2(offx,  intersection.SidewalkTextureInnerStart)),
+                    new JALTALORMeshVertex(terrain.Ground(cC.T + cC.Normal * SidewalkWidth, intersectionSidewalkOffset), new Vector2(offx, SidewalkTextureOuterStart)),
+                    new JALTALORMeshVertex(terrain.Ground(cC.T, intersectionSidewalkOffset), new Vector2(offx,  SidewalkTextureInnerStart)),
                 });
 
                 if (n.HasSidewalk)
@@ -569,7 +568,7 @@ public class JALTALORIntersection : MonoBehaviour
                     // The inner and outer curves use tangent scales of 3 and 6; the outer arc
                     // spans a larger radius, so it needs longer tangents to stay roughly parallel.
                     var arcCurve = JALTALORUtils.Curve(cC.T, cN.S, cC.TNormal * 3f, cN.TNormal * 3f, curveDetail);
-                    var arcCurve2 = JALTALORUtils.Curve(cC.T + cC.Normal * intersection.SidewalkWidth, cN.S + cN.Normal * intersection.SidewalkWidth, cC.TNormal * 6f, cN.TNormal * 6f, curveDetail);
+                    var arcCurve2 = JALTALORUtils.Curve(cC.T + cC.Normal * SidewalkWidth, cN.S + cN.Normal * SidewalkWidth, cC.TNormal * 6f, cN.TNormal * 6f, curveDetail);
                     
                     arcCurve2 = terrain.Ground(arcCurve2, intersectionSidewalkOffset).ToArray();
                     arcCurve = terrain.Ground(arcCurve, intersectionSidewalkOffset).ToArray();
@@ -584,15 +583,15 @@ public class JALTALORIntersection : MonoBehaviour
                         float progress = (float)j / (curveDetail - 1);
                         // Vertices are added as outer/inner pairs so the list can form a strip.
                         // The wall loops below depend on this even/odd layout.
-                        isidewalk.Add(new JALTALORMeshVertex(arcCurve2[j], new Vector2(progress * lenx,  intersection.SidewalkTextureOuterStart)));
-                        isidewalk.Add(new JALTALORMeshVertex(arcCurve[j], new Vector2(progress * lenx, intersection.SidewalkTextureInnerStart)));
+                        isidewalk.Add(new JALTALORMeshVertex(arcCurve2[j], new Vector2(progress * lenx,  SidewalkTextureOuterStart)));
+                        isidewalk.Add(new JALTALORMeshVertex(arcCurve[j], new Vector2(progress * lenx, SidewalkTextureInnerStart)));
                     }
                 } 
                 // If this edge is connected to a street we could also add a sidewalk
                 else if (n.IsConnected && n.Street.HasSidewalk) {
                     // The height of the neighbouring street's sidewalk is used here, so the joint
                     // meets that street's kerb.
-                    intersectionSidewalkOffset = n.Street.SidewalkHeight + intersection.HeightOffset;
+                    intersectionSidewalkOffset = n.Street.SidewalkHeight + HeightOffset;
 
                     var nextStreet = n.Street;
                     isidewalk.AddRange(new JALTALORMeshVertex[]{
@@ -607,11 +606,11 @@ public class JALTALORIntersection : MonoBehaviour
                 {
                     context.AddTriangleStrip(1,
                         new JALTALORMeshVertex[]{
-                            new JALTALORMeshVertex(terrain.Ground(cC.S + cC.Normal * intersection.SidewalkWidth, intersection.HeightOffset - 1f), new Vector2(intersection.SidewalkTextureOuterStart, 0)),
-                            new JALTALORMeshVertex(terrain.Ground(cC.S, intersection.HeightOffset - 1f), new Vector2(intersection.SidewalkTextureInnerStart, 0)),
+                            new JALTALORMeshVertex(terrain.Ground(cC.S + cC.Normal * SidewalkWidth, HeightOffset - 1f), new Vector2(SidewalkTextureOuterStart, 0)),
+                            new JALTALORMeshVertex(terrain.Ground(cC.S, HeightOffset - 1f), new Vector2(SidewalkTextureInnerStart, 0)),
 
-                            new JALTALORMeshVertex(terrain.Ground(cC.S + cC.Normal * intersection.SidewalkWidth, intersectionSidewalkOffset), new Vector2(intersection.SidewalkTextureOuterStart, - intersection.SidewalkTextureInnerStart)),
-                            new JALTALORMeshVertex(terrain.Ground(cC.S, intersectionSidewalkOffset), new Vector2(intersection.SidewalkTextureInnerStart, - intersection.SidewalkTextureInnerStart)),
+                            new JALTALORMeshVertex(terrain.Ground(cC.S + cC.Normal * SidewalkWidth, intersectionSidewalkOffset), new Vector2(SidewalkTextureOuterStart, - SidewalkTextureInnerStart)),
+                            new JALTALORMeshVertex(terrain.Ground(cC.S, intersectionSidewalkOffset), new Vector2(SidewalkTextureInnerStart, - SidewalkTextureInnerStart)),
                         }.Select((vert)=>vert.WithSwappedUV(!SwizzleUV)).ToArray()
                     );
                 }
@@ -623,11 +622,11 @@ public class JALTALORIntersection : MonoBehaviour
                 {
                     context.AddTriangleStrip(1,
                         new JALTALORMeshVertex[]{
-                            new JALTALORMeshVertex(terrain.Ground(cC.T, intersection.HeightOffset - 1f), new Vector2(intersection.SidewalkTextureInnerStart, 0)),
-                            new JALTALORMeshVertex(terrain.Ground(cC.T + cC.Normal * intersection.SidewalkWidth, intersection.HeightOffset - 1f), new Vector2(intersection.SidewalkTextureOuterStart, 0)),
+                            new JALTALORMeshVertex(terrain.Ground(cC.T, HeightOffset - 1f), new Vector2(SidewalkTextureInnerStart, 0)),
+                            new JALTALORMeshVertex(terrain.Ground(cC.T + cC.Normal * SidewalkWidth, HeightOffset - 1f), new Vector2(SidewalkTextureOuterStart, 0)),
 
-                            new JALTALORMeshVertex(terrain.Ground(cC.T, intersectionSidewalkOffset), new Vector2(intersection.SidewalkTextureInnerStart, - intersection.SidewalkTextureInnerStart)),
-                            new JALTALORMeshVertex(terrain.Ground(cC.T + cC.Normal * intersection.SidewalkWidth, intersectionSidewalkOffset), new Vector2(intersection.SidewalkTextureOuterStart, - intersection.SidewalkTextureInnerStart)),
+                            new JALTALORMeshVertex(terrain.Ground(cC.T, intersectionSidewalkOffset), new Vector2(SidewalkTextureInnerStart, - SidewalkTextureInnerStart)),
+                            new JALTALORMeshVertex(terrain.Ground(cC.T + cC.Normal * SidewalkWidth, intersectionSidewalkOffset), new Vector2(SidewalkTextureOuterStart, - SidewalkTextureInnerStart)),
                         }.Select((vert)=>vert.WithSwappedUV(!SwizzleUV)).ToArray()
                    );
                 }
@@ -637,19 +636,19 @@ public class JALTALORIntersection : MonoBehaviour
                 // one unit below the sidewalk so that they meet the ground.
                 for(int j = 0; j < isidewalk.Count;j+=2)
                 {
-                    osidewalkWall.Add(terrain.GroundInt(isidewalk[j] + Vector3.down * (intersection.SidewalkOffset + 1)).WithV(1));
-                    osidewalkWall.Add(isidewalk[j].WithV(intersection.SidewalkTextureOuterStart));
+                    osidewalkWall.Add(terrain.GroundInt(isidewalk[j] + Vector3.down * (SidewalkOffset + 1)).WithV(1));
+                    osidewalkWall.Add(isidewalk[j].WithV(SidewalkTextureOuterStart));
 
                     isidewalkWall.Add(isidewalk[j+1].WithV(SidewalkTextureInnerStart));
-                    isidewalkWall.Add(terrain.GroundInt(isidewalk[j+1] + Vector3.down * (intersection.SidewalkOffset + 1)).WithV(0));
+                    isidewalkWall.Add(terrain.GroundInt(isidewalk[j+1] + Vector3.down * (SidewalkOffset + 1)).WithV(0));
                 }
 
-                if(intersection.HasBottom)
+                if(HasBottom)
                 {
                     for(int j = 0; j < isidewalk.Count;j+=2)
                     {
-                        bsidewalk.Add(terrain.GroundInt(isidewalk[j + 1] + Vector3.down  * (intersection.SidewalkOffset + 1)).WithV(0));
-                        bsidewalk.Add(terrain.GroundInt(isidewalk[j] + Vector3.down * (intersection.SidewalkOffset + 1)).WithV(1));
+                        bsidewalk.Add(terrain.GroundInt(isidewalk[j + 1] + Vector3.down  * (SidewalkOffset + 1)).WithV(0));
+                        bsidewalk.Add(terrain.GroundInt(isidewalk[j] + Vector3.down * (SidewalkOffset + 1)).WithV(1));
                     }
 
                     // Add the indices, tri-strip through the mesh.
@@ -675,31 +674,31 @@ public class JALTALORIntersection : MonoBehaviour
                 // The current side takes the connected street's kerb height, and the next side
                 // takes either its own offset or its street's height, so the strip slopes between
                 // the two.
-                var cHeight = c.Street.SidewalkHeight + intersection.HeightOffset;
-                var nHeight = intersection.SidewalkOffset + intersection.HeightOffset;
+                var cHeight = c.Street.SidewalkHeight + HeightOffset;
+                var nHeight = SidewalkOffset + HeightOffset;
 
                 if(n.IsConnected)
                 {
-                    nHeight = n.Street.SidewalkHeight + intersection.HeightOffset;
+                    nHeight = n.Street.SidewalkHeight + HeightOffset;
                 }
                 
 
                 float cHeightO = c.Street.SidewalkHeight;
                     
                 cTextureData.AddRange( new JALTALORMeshVertex[]{
-                    new JALTALORMeshVertex(terrain.Ground(cC.W , cHeight), new Vector2(offx, intersection.SidewalkTextureOuterStart)),
-                    new JALTALORMeshVertex(terrain.Ground(cC.T, cHeight), new Vector2(offx, intersection.SidewalkTextureInnerStart)),
+                    new JALTALORMeshVertex(terrain.Ground(cC.W , cHeight), new Vector2(offx, SidewalkTextureOuterStart)),
+                    new JALTALORMeshVertex(terrain.Ground(cC.T, cHeight), new Vector2(offx, SidewalkTextureInnerStart)),
                     
-                    new JALTALORMeshVertex(terrain.Ground(cN.S + cN.Normal * intersection.SidewalkWidth, nHeight), new Vector2(offx * 2,  intersection.SidewalkTextureOuterStart)),
-                    new JALTALORMeshVertex(terrain.Ground(cN.S, nHeight), new Vector2(offx * 2, intersection.SidewalkTextureInnerStart)),
+                    new JALTALORMeshVertex(terrain.Ground(cN.S + cN.Normal * SidewalkWidth, nHeight), new Vector2(offx * 2,  SidewalkTextureOuterStart)),
+                    new JALTALORMeshVertex(terrain.Ground(cN.S, nHeight), new Vector2(offx * 2, SidewalkTextureInnerStart)),
                 });
             
                 float wallOffset = 1f;
 
                 cTextureWall.Add(terrain.GroundInt(cTextureData[0] + Vector3.down * (c.Street.SidewalkHeight + wallOffset)).WithV(1));
-                cTextureWall.Add(cTextureData[0].WithV(intersection.SidewalkTextureOuterStart));
-                cTextureWall.Add(terrain.GroundInt(cTextureData[2] + Vector3.down * (intersection.SidewalkOffset + wallOffset)).WithV(1));
-                cTextureWall.Add(cTextureData[2].WithV(intersection.SidewalkTextureOuterStart));
+                cTextureWall.Add(cTextureData[0].WithV(SidewalkTextureOuterStart));
+                cTextureWall.Add(terrain.GroundInt(cTextureData[2] + Vector3.down * (SidewalkOffset + wallOffset)).WithV(1));
+                cTextureWall.Add(cTextureData[2].WithV(SidewalkTextureOuterStart));
 
                 context.AddTriangleStrip(1, cTextureWall.Select((vert)=>vert.WithSwappedUV(SwizzleUV)).ToList());
 
@@ -708,18 +707,18 @@ public class JALTALORIntersection : MonoBehaviour
                 // its base meets the road surface rather than going below it.
                 cTextureInnerWall.Add(terrain.GroundInt(cTextureData[1] + Vector3.down * cHeightO).WithV(0));
                 cTextureInnerWall.Add(cTextureData[3].WithV(SidewalkTextureInnerStart));
-                cTextureInnerWall.Add(terrain.GroundInt(cTextureData[3] + Vector3.down * (nHeight - intersection.HeightOffset)).WithV(0));
+                cTextureInnerWall.Add(terrain.GroundInt(cTextureData[3] + Vector3.down * (nHeight - HeightOffset)).WithV(0));
 
                 context.AddTriangleStrip(1, cTextureInnerWall.Select((vert)=>vert.WithSwappedUV(SwizzleUV)).ToList());
 
-                if(intersection.HasBottom)
+                if(HasBottom)
                 {
                     cTextureBottom.AddRange(new JALTALORMeshVertex[]{
-                        new JALTALORMeshVertex(terrain.Ground(cC.T, intersection.HeightOffset - 1f), new Vector2(offx, intersection.SidewalkTextureInnerStart)),
-                        new JALTALORMeshVertex(terrain.Ground(cC.W, intersection.HeightOffset - 1f), new Vector2(offx, intersection.SidewalkTextureOuterStart)),
+                        new JALTALORMeshVertex(terrain.Ground(cC.T, HeightOffset - 1f), new Vector2(offx, SidewalkTextureInnerStart)),
+                        new JALTALORMeshVertex(terrain.Ground(cC.W, HeightOffset - 1f), new Vector2(offx, SidewalkTextureOuterStart)),
                         
-                        new JALTALORMeshVertex(terrain.Ground(cN.S, intersection.HeightOffset - 1f), new Vector2(offx * 2, intersection.SidewalkTextureInnerStart)),
-                        new JALTALORMeshVertex(terrain.Ground(cN.S + cN.Normal * intersection.SidewalkWidth, intersection.HeightOffset - 1f), new Vector2(offx * 2, intersection.SidewalkTextureOuterStart)),
+                        new JALTALORMeshVertex(terrain.Ground(cN.S, HeightOffset - 1f), new Vector2(offx * 2, SidewalkTextureInnerStart)),
+                        new JALTALORMeshVertex(terrain.Ground(cN.S + cN.Normal * SidewalkWidth, HeightOffset - 1f), new Vector2(offx * 2, SidewalkTextureOuterStart)),
                     });
                     context.AddTriangleStrip(1, cTextureBottom.Select((vert)=>vert.WithSwappedUV(SwizzleUV)).ToList());
                 }
@@ -734,8 +733,8 @@ public class JALTALORIntersection : MonoBehaviour
             /// </summary>
             else if(c.IsConnected && c.Street.HasSidewalk && n.IsConnected && n.Street.HasSidewalk)
             {
-                var cHeight = c.Street.SidewalkHeight + intersection.HeightOffset;
-                var nHeight = n.Street.SidewalkHeight + intersection.HeightOffset;
+                var cHeight = c.Street.SidewalkHeight + HeightOffset;
+                var nHeight = n.Street.SidewalkHeight + HeightOffset;
                 var oldCHeight = c.Street.SidewalkHeight;
                 var oldNHeight = n.Street.SidewalkHeight;
 
@@ -759,8 +758,8 @@ public class JALTALORIntersection : MonoBehaviour
                 for (int j = 0; j < curveDetail; j++)
                 {
                     float progress = (float)j / (curveDetail - 1);
-                    cTextureData.Add(new JALTALORMeshVertex(arcCurve[j], new Vector2(progress * lenx,  intersection.SidewalkTextureOuterStart)));
-                    cTextureData.Add(new JALTALORMeshVertex(arcCurve2[j], new Vector2(progress * lenx, intersection.SidewalkTextureInnerStart)));
+                    cTextureData.Add(new JALTALORMeshVertex(arcCurve[j], new Vector2(progress * lenx,  SidewalkTextureOuterStart)));
+                    cTextureData.Add(new JALTALORMeshVertex(arcCurve2[j], new Vector2(progress * lenx, SidewalkTextureInnerStart)));
                 }
 
                 for(int j = 0; j < cTextureData.Count; j+=2)
@@ -771,12 +770,12 @@ public class JALTALORIntersection : MonoBehaviour
                     float cHeight2 = Mathf.Lerp(oldCHeight, oldNHeight, z);
 
                     oCWall.Add(terrain.GroundInt(cTextureData[j] + Vector3.down * (cHeight2 + 1)).WithV(1));
-                    oCWall.Add(cTextureData[j].WithV(intersection.SidewalkTextureOuterStart));
+                    oCWall.Add(cTextureData[j].WithV(SidewalkTextureOuterStart));
 
                     iCWall.Add(cTextureData[j + 1].WithV(SidewalkTextureInnerStart));
                     iCWall.Add(terrain.GroundInt(cTextureData[j+1] + Vector3.down * cHeight2).WithV(0));
                     
-                    if(intersection.HasBottom) {
+                    if(HasBottom) {
                         btCWall.Add(terrain.GroundInt(cTextureData[j + 1] + Vector3.down * (cHeight2 + 1)).WithV(0));
                         btCWall.Add(terrain.GroundInt(cTextureData[j] + Vector3.down * (cHeight2 + 1)).WithV(1));
                     }
@@ -786,7 +785,7 @@ public class JALTALORIntersection : MonoBehaviour
                 context.AddTriangleStrip(1, iCWall.Select((vert)=>vert.WithSwappedUV(SwizzleUV)).ToList());
                 context.AddTriangleStrip(1, cTextureData.Select((vert)=>vert.WithSwappedUV(SwizzleUV)).ToList());
                 
-                if(intersection.HasBottom)
+                if(HasBottom)
                 {
                     // Unlike the other strips, the bottom strip is added without the UV swap.
                     context.AddTriangleStrip(1, btCWall);
@@ -823,11 +822,11 @@ public class JALTALORIntersection : MonoBehaviour
             }
 
             circle.AddRange(
-                terrain.Ground(edgeOne, intersection.HeightOffset)
+                terrain.Ground(edgeOne, HeightOffset)
                 .Select(v=>new JALTALORMeshVertex(v, JALTALORUtils.ToVec2(v) * texScale))
             );
             circle.AddRange(
-                terrain.Ground(edgeTwo, intersection.HeightOffset)
+                terrain.Ground(edgeTwo, HeightOffset)
                 .Select(v=>new JALTALORMeshVertex(v, JALTALORUtils.ToVec2(v) * texScale))
             );
 
@@ -838,7 +837,7 @@ public class JALTALORIntersection : MonoBehaviour
         CalculateUV2InPlace(circle, ref center);
         context.AddTriangleFan(0, center, circle.ToList());
 
-        if(intersection.HasBottom)
+        if(HasBottom)
         {
             // The underside is offset one unit down and reversed again so that it faces downward.
             List<JALTALORMeshVertex> innerCircle = circle.Select(v=>(v + Vector3.down).WithNormal(Vector3.down)).ToList();
@@ -846,7 +845,7 @@ public class JALTALORIntersection : MonoBehaviour
             context.AddTriangleFan(0, (center + Vector3.down).WithNormal(Vector3.down),innerCircle);
         }
         
-        if(intersection.HasSkirt)
+        if(HasSkirt)
         {
             var skirtCircle = new List<JALTALORMeshVertex>();
             foreach(var v in circle)

@@ -102,12 +102,10 @@ public class JALTALORMeshContext :MonoBehaviour{
 		// material slot.
 		mesh.subMeshCount = GetComponent<MeshRenderer> ().sharedMaterials.Count();
 		mesh.vertices = _vertices.Select (x => x.Position).ToArray ();
-		Vector2[] uvs = _vertices.Select (x => x.UV).ToArray ();
-		Vector2[] uv1s = _vertices.Select (x => x.UV2).ToArray ();
 		mesh.normals = _vertices.Select (x => x.Normal).ToArray ();
 
-		mesh.uv = uvs;
-		mesh.uv2 = uv1s;
+		mesh.uv = _vertices.Select (x => x.UV).ToArray ();
+		mesh.uv2 = _vertices.Select (x => x.UV2).ToArray ();
 		
 		// Grown so every submesh that holds triangles gets a slot, even beyond the material count.
 		if (mesh.subMeshCount < _submeshes.Count()) {
@@ -328,8 +326,7 @@ public struct JALTALORMeshVertex{
 	}
 	
 	public JALTALORMeshVertex Copy(){
-		JALTALORMeshVertex copy = new JALTALORMeshVertex (Position,UV,UV2,Normal);
-		return copy;
+		return new JALTALORMeshVertex (Position,UV,UV2,Normal);
 	}
 	
 	public JALTALORMeshVertex WithUV2(float u, float v){

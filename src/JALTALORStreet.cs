@@ -100,17 +100,16 @@ public class JALTALORStreet : MonoBehaviour
 
     public void GenerateMesh(Terrain terrain, bool updateInProgress)
     {
-        var street = this;
-        if (street.A == null || street.B == null)
+        if (A == null || B == null)
         {
             return;
         }
         MarkChanged();
-        JALTALORIntersection a = street.A;
-        JALTALORIntersection b = street.B;
+        JALTALORIntersection a = A;
+        JALTALORIntersection b = B;
         // Ensure we're attached
-        JALTALORIntersectionEdge aEdge = a.GetEdgeById(street.CPA);
-        JALTALORIntersectionEdge bEdge = b.GetEdgeById(street.CPB);
+        JALTALORIntersectionEdge aEdge = a.GetEdgeById(CPA);
+        JALTALORIntersectionEdge bEdge = b.GetEdgeById(CPB);
         if (aEdge == null || bEdge == null)
         {
             // Do no work
@@ -125,8 +124,8 @@ public class JALTALORStreet : MonoBehaviour
         {
             bEdge.Street = this;
         }
-        JALTALORConnectionInfo infoAtoB = a.GetConnectionById(street.CPA);
-        JALTALORConnectionInfo infoBtoA = b.GetConnectionById(street.CPB);
+        JALTALORConnectionInfo infoAtoB = a.GetConnectionById(CPA);
+        JALTALORConnectionInfo infoBtoA = b.GetConnectionById(CPB);
         if (infoAtoB == null || infoBtoA == null)
         {
             return;
@@ -138,7 +137,7 @@ public class JALTALORStreet : MonoBehaviour
         var quadStrip = new List<JALTALORMeshVertex>();
         // While an update is in progress the detail bias is halved, which gives a coarser mesh
         // during interactive edits.
-        var detailBias = !updateInProgress ? street.DetailBias : street.DetailBias * 0.5f;
+        var detailBias = !updateInProgress ? DetailBias : DetailBias * 0.5f;
         float curviness = 1;
         // The tangent length grows with the distance between the connection points only when there
         // are no bend nodes. With nodes it stays at 1, and CurveMultiplier is not applied.
@@ -146,7 +145,7 @@ public class JALTALORStreet : MonoBehaviour
         {
             // For example, ends 20 apart with CurveMultiplier 1 give a curviness of 20 * 1.5 = 30.
             curviness = (infoAtoB.ConnectionCenter - infoBtoA.ConnectionCenter).magnitude * 1.5f *
-                        street.CurveMultiplier;
+                        CurveMultiplier;
         }
 
         // This is the alignment between A's outward normal and the straight A-to-B direction,
@@ -178,7 +177,7 @@ public class JALTALORStreet : MonoBehaviour
         // line. Their widths taper from A's edge width to B's edge width around StreetWidth.
         JALTALORUtils.MultiDoubleCurve(curvePoints.ToArray(),
             infoAtoB.Normal * curviness,
-            -curviness * infoBtoA.Normal, detailBias, aEdge.Width, bEdge.Width, street.StreetWidth, out curveA, out curveB);
+            -curviness * infoBtoA.Normal, detailBias, aEdge.Width, bEdge.Width, StreetWidth, out curveA, out curveB);
         curveA = JALTALORUtils.GroundInt(terrain, curveA, infoAtoB.HeightOffset, infoBtoA.HeightOffset).ToArray();
         curveB = JALTALORUtils.GroundInt(terrain, curveB, infoAtoB.HeightOffset, infoBtoA.HeightOffset).ToArray();
         // Texture scaling
@@ -219,22 +218,22 @@ public class JALTALORStreet : MonoBehaviour
             //
             var a1 = new JALTALORMeshVertex(vertices[i],
                 JALTALORUtils.ToVec2(vertices[i]) * texScale,
-                new Vector2(uvVCenter * street.TexScaleV, 0.5f*street.TexScaleU));
+                new Vector2(uvVCenter * TexScaleV, 0.5f*TexScaleU));
             var b1 = new JALTALORMeshVertex(vertices[i + 1],
                 JALTALORUtils.ToVec2(vertices[i + 1]) * texScale,
-                new Vector2(uvVCenterNext * street.TexScaleV, 0.5f * street.TexScaleU));
+                new Vector2(uvVCenterNext * TexScaleV, 0.5f * TexScaleU));
             var a0 = new JALTALORMeshVertex(curveB[i],
                 JALTALORUtils.ToVec2(curveB[i]) * texScale,
-                new Vector2(uvVCenter * street.TexScaleV, 0.0f*street.TexScaleU));
+                new Vector2(uvVCenter * TexScaleV, 0.0f*TexScaleU));
             var b0 = new JALTALORMeshVertex(curveB[i + 1],
                 JALTALORUtils.ToVec2(curveB[i + 1]) * texScale,
-                new Vector2(uvVCenterNext * street.TexScaleV, 0.0f * street.TexScaleU));
+                new Vector2(uvVCenterNext * TexScaleV, 0.0f * TexScaleU));
             var a2 = new JALTALORMeshVertex(curveA[i],
                 JALTALORUtils.ToVec2(curveA[i]) * texScale,
-                new Vector2(uvVCenter * street.TexScaleV, 1.0f * street.TexScaleU));
+                new Vector2(uvVCenter * TexScaleV, 1.0f * TexScaleU));
             var b2 = new JALTALORMeshVertex(curveA[i + 1],
                 JALTALORUtils.ToVec2(curveA[i + 1]) * texScale,
-                new Vector2(uvVCenterNext * street.TexScaleV, 1.0f * street.TexScaleU));
+                new Vector2(uvVCenterNext * TexScaleV, 1.0f * TexScaleU));
             // These are unit directions across the road from the curveB edge to the curveA edge,
             // at the start and end of this segment. They are used as outward normals and to push
             // sidewalks outward.
@@ -244,16 +243,16 @@ public class JALTALORStreet : MonoBehaviour
             // The skirt and the underside hang from them.
             var a3 = new JALTALORMeshVertex(curveA[i] - Vector3.up,
                 JALTALORUtils.ToVec2(curveA[i] + acrossStart) * texScale,
-                new Vector2(uvVCenter * street.TexScaleV, 1f * street.TexScaleU), acrossStart);
+                new Vector2(uvVCenter * TexScaleV, 1f * TexScaleU), acrossStart);
             var b3 = new JALTALORMeshVertex(curveA[i + 1] - Vector3.up,
                 JALTALORUtils.ToVec2(curveA[i + 1] + acrossEnd) * texScale,
-                new Vector2(uvVCenterNext * street.TexScaleV, 1f * street.TexScaleU), acrossEnd);
+                new Vector2(uvVCenterNext * TexScaleV, 1f * TexScaleU), acrossEnd);
             var a4 = new JALTALORMeshVertex(curveB[i] - Vector3.up,
                 JALTALORUtils.ToVec2(curveB[i] - acrossStart) * texScale,
-                new Vector2(uvVCenter * street.TexScaleV, 0f * street.TexScaleU), acrossStart * -1);
+                new Vector2(uvVCenter * TexScaleV, 0f * TexScaleU), acrossStart * -1);
             var b4 = new JALTALORMeshVertex(curveB[i + 1] - Vector3.up,
                 JALTALORUtils.ToVec2(curveB[i + 1] - acrossEnd) * texScale,
-                new Vector2(uvVCenterNext * street.TexScaleV, 0f * street.TexScaleU), acrossEnd * -1);
+                new Vector2(uvVCenterNext * TexScaleV, 0f * TexScaleU), acrossEnd * -1);
             // Two quads make up the road top: curveB to centre, then centre to curveA. Each quad
             // is two triangles in this winding.
             quadStrip.Add(b1);
@@ -274,11 +273,11 @@ public class JALTALORStreet : MonoBehaviour
             {
                 var aBase = new JALTALORMeshVertex(vertices[i] - Vector3.up,
                     JALTALORUtils.ToVec2(vertices[i]) * texScale,
-                    new Vector2(uvVCenter, 0.5f) * street.TexScaleU,
+                    new Vector2(uvVCenter, 0.5f) * TexScaleU,
                     Vector3.down);
                 var bBase = new JALTALORMeshVertex(vertices[i + 1] - Vector3.up,
                     JALTALORUtils.ToVec2(vertices[i + 1]) * texScale,
-                    new Vector2(uvVCenterNext, 0.5f) * street.TexScaleU,
+                    new Vector2(uvVCenterNext, 0.5f) * TexScaleU,
                     Vector3.down);
                 quadStrip.Add(a4);
                 quadStrip.Add(bBase);
@@ -799,8 +798,7 @@ public class JALTALORStreet : MonoBehaviour
             curvePoints.AddRange(Nodes.Select(n => n.transform.position));
         }
         curvePoints.Add(infoBtoA.ConnectionCenter);
-        var ary = curvePoints.ToArray();
-        return ary;
+        return curvePoints.ToArray();
     }
 
     /// <summary>
@@ -825,14 +823,12 @@ public class JALTALORStreet : MonoBehaviour
         }
         // With nodes, curviness is CurveMultiplier. Without them, it is the end distance times 1.5
         // times CurveMultiplier.
-        float curviness = 1;
-        curviness *= CurveMultiplier;
+        float curviness = CurveMultiplier;
         if (Nodes.Length == 0)
         {
             curviness = (infoAtoB.ConnectionCenter - infoBtoA.ConnectionCenter).magnitude * 1.5f * CurveMultiplier;
         }
-        var curve = CurveForConnectionInfos(infoAtoB, infoBtoA, CurvePoints(), curviness, curveDetailMultiplier);
-        _curveCache = curve;
+        _curveCache = CurveForConnectionInfos(infoAtoB, infoBtoA, CurvePoints(), curviness, curveDetailMultiplier);
         return _curveCache;
     }
 
@@ -847,18 +843,15 @@ public class JALTALORStreet : MonoBehaviour
         // A null point list falls back to a curve through just the two connection centres.
         if (curvePoints == null)
             curvePoints = new[] {infoAtoB.ConnectionCenter, infoBtoA.ConnectionCenter};
-        var curve = JALTALORUtils.MultiCurve(curvePoints,
+        return JALTALORUtils.MultiCurve(curvePoints,
             infoAtoB.Normal * curviness,
             -curviness * infoBtoA.Normal, detail);
-        return curve;
     }
 
     public static float CurvinessCalculation(JALTALORConnectionInfo infoAtoB, JALTALORConnectionInfo infoBtoA)
     {
-        float curviness;
         var distance = infoAtoB.ConnectionCenter - infoBtoA.ConnectionCenter;
-        curviness = distance.magnitude * 1.5f;
-        return curviness;
+        return distance.magnitude * 1.5f;
     }
 
     /// <summary>

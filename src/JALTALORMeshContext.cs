@@ -7,10 +7,6 @@ using UnityEngine;
 [ExecuteInEditMode]
 public class JALTALORMeshContext :MonoBehaviour{
 
-	public JALTALORMeshContext ()
-	{
-	}
-
 	private MeshFilter mf;
 
 	private Dictionary<string, int> _VertexIndexMap = new Dictionary<string, int> ();

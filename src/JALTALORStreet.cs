@@ -181,7 +181,6 @@ public class JALTALORStreet : MonoBehaviour
         curveA = JALTALORUtils.GroundInt(terrain, curveA, infoAtoB.HeightOffset, infoBtoA.HeightOffset).ToArray();
         curveB = JALTALORUtils.GroundInt(terrain, curveB, infoAtoB.HeightOffset, infoBtoA.HeightOffset).ToArray();
         // Texture scaling
-        double accum = 0;
         float totalLength = 0;
         // This sums the centre-line segment lengths over the first curveA.Length points, so the
         // centre line and edge curves are indexed together.
@@ -196,7 +195,6 @@ public class JALTALORStreet : MonoBehaviour
         totalLength = (int)(totalLength + 0.5f);
         float sidewalkRepeat = (int)(totalLength / SidewalkWidth);
         float uvRatio = (int)(totalLength / (StreetWidth * 2));
-        double accumStep = 1.0 / curveA.Length * 2;
 
 
         for (int i = 0; i < curveA.Length - 1; i++)
@@ -422,7 +420,6 @@ public class JALTALORStreet : MonoBehaviour
                 }
             }
 
-            accum += accumStep;
         }
 
         // Add the triangles to the mesh
@@ -773,13 +770,11 @@ public class JALTALORStreet : MonoBehaviour
     {
         var nodes = GetComponentsInChildren<JALTALORStreetNode>();
         MarkChanged();
-        var i = 0;
         foreach (JALTALORStreetNode original in nodes.OrderBy(n => n.T))
         {
             original.transform.parent = this.transform;
             original.transform.SetAsLastSibling();
             original.name = original.T.ToString("#.#####");
-            i++;
         }
     }
 
